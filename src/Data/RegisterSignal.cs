@@ -1,0 +1,7 @@
+namespace FakeAgent.FAActorSystem.Actors
+{
+    public class NewAgentId
+    {
+        public string AgentId = string.Empty;      
+    }
+}

@@ -1,0 +1,6 @@
+namespace FakeAgent.FAActorSystem.Actors
+{
+    public class ResponseSignal
+    {
+    }
+}

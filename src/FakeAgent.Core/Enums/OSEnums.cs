@@ -1,0 +1,7 @@
+namespace FakeAgent.Enums;
+
+public enum OSEnums
+{
+    Windows,
+    Linux
+}

@@ -1,0 +1,8 @@
+namespace FakeAgent.FAActorSystem.Actors;
+
+
+public enum SenderEnum
+{
+    Command,
+    Scheduler
+}
