@@ -1,4 +1,4 @@
-using Ascon.CSC.DCTX.AgentSettingsService;
+using static Ascon.CSC.DCTX.AgentSettingsService;
 using Ascon.CSC.Grpc;
 
 using Google.Protobuf;

@@ -1,4 +1,4 @@
-using Welletec.CSC.Common;
+using Ascon.CSC.Common;
 using NLog.LayoutRenderers;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;

@@ -4,5 +4,6 @@ namespace FakeAgent.FAActorSystem.Actors;
 public enum SenderEnum
 {
     Command,
-    Scheduler
+    Scheduler,
+    Monitor
 }

@@ -1,5 +1,5 @@
-using Welletec.CSC.DCTX;
-using Welletec.CSC.Grpc;
+using Ascon.CSC.DCTX;
+using Ascon.CSC.Grpc;
 using FakeAgent.FAActorSystem.Commads;
 using FakeAgent.Helpers;
 using FakeAgent.FakeData;
@@ -11,12 +11,11 @@ using Proto;
 using Proto.Remote;
 using Proto.Remote.GrpcNet;
 using System.Collections.Concurrent;
-using Grpc.Net.Common;
 using Google.Protobuf.WellKnownTypes;
 using NLog;
 using LogLevel = NLog.LogLevel;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
-using Welletec.CSC.Common;
+using Ascon.CSC.Common;
 
 namespace FakeAgent.FAActorSystem.Actors;
 

@@ -1,6 +1,6 @@
-using Welletec.CSC.Common;
-using Welletec.CSC.DCTX;
-using Welletec.CSC.Grpc;
+using Ascon.CSC.Common;
+using Ascon.CSC.DCTX;
+using Ascon.CSC.Grpc;
 using FakeAgent.FAActorSystem.Commads;
 using FakeAgent.Helpers;
 using FakeAgent.FakeData;

@@ -1,5 +1,5 @@
-using Welletec.CSC.DCTX;
-using Welletec.CSC.Grpc;
+using Ascon.CSC.DCTX;
+using Ascon.CSC.Grpc;
 using FakeAgent.FakeData;
 using FakeAgent.FAActorSystem.Commads;
 using FakeAgent.Helpers;
@@ -9,7 +9,7 @@ using NLog;
 using Proto;
 using Proto.Timers;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
-using Welletec.CSC.Common;
+using Ascon.CSC.Common;
 
 namespace FakeAgent.FAActorSystem.Actors;
 

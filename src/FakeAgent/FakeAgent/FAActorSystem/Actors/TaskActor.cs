@@ -4,7 +4,6 @@ using Ascon.CSC.DCTX.Executers;
 using Ascon.CSC.Grpc;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
-using Ascon.CSC.Grpc.Replication.Background.v2;
 using FakeAgent.FAActorSystem.Commads;
 using FakeAgent.FakeData;
 using FakeAgent.Helpers;
@@ -85,7 +84,7 @@ namespace FakeAgent.FAActorSystem.Actors
                             case CommandType.ExportProduct:
                                 if(SimpleTaskActor != null)
                                 {
-                                    context.Send(SimpleTaskActor, new SIMPLE_TASK() { Type = task.Type });
+                                    context.Send(SimpleTaskActor, new SIMPLE_TASK() { Type = (SimpleTaskType)task.Type });
                                     responce.State = CommandState.Executed;
                                 }
                                 else
