@@ -1,10 +1,13 @@
+using Ascon.CSC.Common;
 using Ascon.CSC.DCTX;
+using Ascon.CSC.Grpc;
 using FakeAgent.FAActorSystem.Actors;
 using FakeAgent.FakeData;
 using Microsoft.Extensions.Hosting;
 using NLog;
 using Proto;
 using Proto.Remote;
+using Proto.Remote.GrpcNet;
 
 namespace FakeAgent.Core;
 
@@ -17,6 +20,21 @@ public partial class MultiAgentWorker(IHostApplicationLifetime hostLifetime, Log
     private IFakeDataManager _fakeDataManager = fakeDataManager;
     public static object MessageIdLocker = new();
     public static Int64 MessageId = 0;
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        agentsystem = new ActorSystem().WithRemote(RemoteConfig.BindTo(_fakeDataManager.HostIP, CommonData.ProtoPort).WithProtoMessages(CscReflection.Descriptor));
+        await agentsystem.Remote().StartAsync();
+        _fakeDataManager.MonitorPID = AgentSettingsService.MonitorPID("$1/MonitorMessageDispatherM");
+        EventSubscribe();
+        agentsystem.Root.Spawn(Props.FromProducer(() => new MAgentSupervisor(_logFactory, _fakeDataManager)).WithSenderMiddleware(PropagateHeaders));
+        if (Program.Monitoring)
+            agentsystem.Root.Spawn(Props.FromProducer(() => new MonitoringActor(_logFactory, new MonitoringParametrs())));
+        var tcs = new TaskCompletionSource();
+        using var _ = stoppingToken.Register(() => tcs.TrySetResult());
+        using var _2 = _hostLifetime.ApplicationStopping.Register(() => tcs.TrySetResult());
+        await tcs.Task;
+    }
 
     public override async Task StopAsync(CancellationToken cancellationToken)
     {

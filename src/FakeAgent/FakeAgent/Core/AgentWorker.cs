@@ -1,10 +1,10 @@
 using Ascon.CSC.Common;
+using Ascon.CSC.DCTX;
 using Ascon.CSC.Grpc;
 using FakeAgent.FAActorSystem.Actors;
 using FakeAgent.FakeData;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
-using Ascon.CSC.Grpc.Replication.Background.v2;
 using NLog;
 using Proto;
 using Proto.Mailbox;
@@ -39,6 +39,13 @@ namespace FakeAgent.Core
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
+            agentsystem = clientsystem = new ActorSystem().WithRemote(RemoteConfig.BindTo(_fakeDataManager.HostIP, CommonData.ProtoPort).WithProtoMessages(CscReflection.Descriptor));
+            await agentsystem.Remote().StartAsync();
+            _fakeDataManager.MonitorPID = AgentSettingsService.MonitorPID("$1/MonitorMessageDispatherM");
+            EventSubscribe();
+            agentsystem.Root.Spawn(Props.FromProducer(at).WithSenderMiddleware(PropagateHeaders));
+            if (Program.Monitoring)
+                agentsystem.Root.Spawn(Props.FromProducer(() => new MonitoringActor(_logFactory, new MonitoringParametrs())));
             await WaitForApplicationShutdown(stoppingToken);
         }
 
