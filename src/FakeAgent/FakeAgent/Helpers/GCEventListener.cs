@@ -16,7 +16,7 @@ public class GCEventListener : EventListener
 
             if (eventSource.Name == "Microsoft-Windows-DotNETRuntime")
             {
-                EnableEvents(eventSource, EventLevel.Informational, (EventKeywords)0x0000000000000001L);
+                EnableEvents(eventSource, EventLevel.Verbose, (EventKeywords)0x0000000000000001L);
             }
         }
 
