@@ -157,6 +157,7 @@ public class AgentMessageDispather : IActor
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
                     Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     break;
+                case AGENT_COMMAND:
                 case AGENT_MESSAGE am:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
                     Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
