@@ -70,7 +70,7 @@ namespace FakeAgent.FAActorSystem.Actors
                         };
 
                         MessageHeader headers = context.Headers;
-                        var rdata = new MessageEnvelope(responce, context.Self, headers);
+                        var rdata = new MessageEnvelope(responce.Clone(), context.Self, headers);
                         context.Send(_fakeDataManager.GetMonitorPid(AgentId), rdata);
                         _shotInfo.SetPropertyByName(nameof(LastTaskInfo.LastState), (int)responce.State);
                         _shotInfo.SetPropertyByName(nameof(LastTaskInfo.LastTaskId), responce.TaskId);
