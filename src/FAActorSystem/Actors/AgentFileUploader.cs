@@ -117,6 +117,7 @@ namespace FakeAgent.FAActorSystem.Actors
 							case DownLoadCommand.UploadStep1:
 								_token?.Cancel();
 								_token?.Dispose();
+								_token = null;
 								_bytesread = _fileStream.Read(buffer, 0, _bufferlenght);
 								context.Send(recipient, new DOWNLOAD
 								{
@@ -154,6 +155,7 @@ namespace FakeAgent.FAActorSystem.Actors
 					{
 						_token?.Cancel();
 						_token?.Dispose();
+						_token = null;
 						logger?.Error($"AgentFileUploader: {ex.Message}");
 						context.Send(recipient, new DOWNLOAD
 							{
