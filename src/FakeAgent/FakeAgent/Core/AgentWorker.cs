@@ -54,6 +54,8 @@ namespace FakeAgent.Core
             try
             {
                 clientsystem.Root.Send(_fakeDataManager.AgentMessageDispather, new StopCommand());
+                // даём агенту отправить регистр Gray до остановки remote
+                await Task.Delay(1000);
                 await agentsystem.Remote().ShutdownAsync();
                 await clientsystem.Remote().ShutdownAsync();
             }
