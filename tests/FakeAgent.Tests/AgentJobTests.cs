@@ -97,6 +97,7 @@ public class SimpleTaskTests
     public async Task Simple_tasks_send_settings_and_product_request_from_the_fake_data()
     {
         await using var agent = await Agent.Start();
+        await agent.Monitor.Next<REGISTER>(r => r.OnStarup);
         foreach (var type in new[] { SimpleTaskType.SystemSettings, SimpleTaskType.SecureNet, SimpleTaskType.VideoInfo, SimpleTaskType.InstalledProductsRequest, SimpleTaskType.Registration })
             agent.Send(new SIMPLE_TASK { Type = type });
 
