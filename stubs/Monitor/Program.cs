@@ -51,7 +51,8 @@ Task Dispatch(IContext ctx)
 {
     if (ctx.Message is not IMessage message)
         return Task.CompletedTask;
-    Print("7180", message, ctx.Headers);
+    Console.WriteLine($"[7180] {message.Descriptor.Name} {JsonFormatter.Default.Format(message)}");
+    Console.WriteLine($"       headers: {string.Join("; ", ctx.Headers.Select(h => $"{h.Key}={h.Value}"))}");
     if (message is REGISTER && ctx.Headers.TryGetValue("Address", out var address))
         agentAddress = $"{address}:7181";
     if (message is COMMANDRESPONSE && ctx.Sender != null)
@@ -82,12 +83,6 @@ Task ReceiveFile(IContext ctx)
         ctx.Send(PID.FromAddress(chunk.SenderAddr, chunk.SenderId), new DOWNLOAD { Command = DownLoadCommand.UploadStep1, SenderId = ctx.Self.Id, HostId = chunk.HostId });
     }
     return Task.CompletedTask;
-}
-
-void Print(string port, IMessage message, MessageHeader headers)
-{
-    Console.WriteLine($"[{port}] {message.Descriptor.Name} {JsonFormatter.Default.Format(message)}");
-    Console.WriteLine($"       headers: {string.Join("; ", headers.Select(h => $"{h.Key}={h.Value}"))}");
 }
 
 void SendCommand(string line)
