@@ -110,7 +110,7 @@ public sealed class Agent : IAsyncDisposable
     public FakeDataManager Data { get; }
     public PID Dispatcher => Data.AgentMessageDispather!;
 
-    private Agent(Action<FakeDataManager>? setup, string workDirectory)
+    private Agent(Action<FakeDataManager>? setup, string? workDirectory)
     {
         Data = NewData(Logs.Factory, workDirectory);
         setup?.Invoke(Data);
@@ -129,7 +129,7 @@ public sealed class Agent : IAsyncDisposable
 
     public static async Task<Agent> Start(Action<FakeDataManager>? setup = null, string? workDirectory = null)
     {
-        var agent = new Agent(setup, workDirectory ?? AppContext.BaseDirectory);
+        var agent = new Agent(setup, workDirectory);
         agent.System.Root.Spawn(Props.FromProducer(() => new AgentSupervisor(agent.Logs.Factory, agent.Data)));
         await Wait.Until(() => agent.Data.AgentMessageDispather != null);
         return agent;
