@@ -73,13 +73,14 @@ public class LoopbackTests(RemoteMonitor monitor)
         await host.StartAsync();
         await monitor.Probe.Next<REGISTER>();
 
-        var file = Path.GetTempFileName();
+        var file = Path.GetRandomFileName();
         var bytes = new byte[1024 * 1024 + 4096];
         new Random(1).NextBytes(bytes);
-        await File.WriteAllBytesAsync(file, bytes);
+        await File.WriteAllBytesAsync(Path.Combine(AppContext.BaseDirectory, file), bytes);
         var chunks = await monitor.Download(new DOWNLOAD { Command = DownLoadCommand.Init, LocalFileName = file });
         Assert.Equal(new[] { 1024 * 1024, 4096, 0 }, chunks.Select(c => c.Data.Length));
         Assert.Equal(bytes, chunks.SelectMany(c => c.Data.ToByteArray()));
+        Assert.StartsWith("File not found", (await monitor.Download(new DOWNLOAD { LocalFileName = Path.GetTempFileName() })).Single().Error);
 
         var agentId = Program.AgentID.ToString("D").ToUpper();
         var fileLog = FASeparateFileLogger.GetFileLogger(agentId)!;

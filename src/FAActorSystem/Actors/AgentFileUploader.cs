@@ -86,9 +86,9 @@ namespace FakeAgent.FAActorSystem.Actors
 									else
 										throw new Exception($"Не удалось определить дату отправляемого лога - ожидаем другую передачу");
 								}
-								else if (File.Exists(message.LocalFileName))
+								else if (Path.GetFullPath(message.LocalFileName, AppContext.BaseDirectory) is var localFile && localFile.StartsWith(AppContext.BaseDirectory, StringComparison.Ordinal) && File.Exists(localFile))
 								{
-									_fileStream = new FileStream(message.LocalFileName, FileMode.Open, FileAccess.Read);
+									_fileStream = new FileStream(localFile, FileMode.Open, FileAccess.Read);
 									_bytesread = _fileStream.Read(buffer, 0, _bufferlenght);
 									context.Send(recipient, new DOWNLOAD
 									{
