@@ -86,7 +86,7 @@ namespace FakeAgent.FakeData
 			KeyValuePair<string, PID> kvp = default;
 			foreach(var kv in _actors)
             {
-				if(kv.Value.Equals(pid))
+				if(kv.Value.Id == pid.Id)
                 {
 					kvp = kv;
 					break;

@@ -185,6 +185,10 @@ public class MessageTests
         agent.Send(new SIMPLE_TASK { Type = SimpleTaskType.VideoInfo });
         Assert.Equal(newId, (await other.Next<VIDEOS_SETTINGS>()).AgentId);
         await agent.Monitor.Nothing<VIDEOS_SETTINGS>();
+
+        var moved = PID.FromAddress("127.0.0.1:7180", otherPid.Id);
+        Assert.True(agent.Data.UpdatePid(moved));
+        Assert.Equal(moved, agent.Data.GetMonitorPid(newId));
     }
 
     [Fact]
