@@ -69,12 +69,12 @@ public class HeapAnalyzer
             if (!_objects.ContainsKey(type.Name))
                 _objects.Add(type.Name, new TypeStats { Count = 0, TotalSize = 0 });
             _objects[type.Name].Count++;
-            _objects[type.Name].TotalSize += (ulong)type.StaticSize;
+            _objects[type.Name].TotalSize += obj.Size;
             _objects[type.Name].Name = type.Name;
             _objects[type.Name].IsUp = false;
             _objects[type.Name].IsDown = false;
             _objects[type.Name].IsNew = false;
-            totalSize += (ulong)type.StaticSize;
+            totalSize += obj.Size;
 
             ii++;
             _ = type.ComponentSize;
@@ -128,12 +128,12 @@ public class HeapAnalyzer
                 if (!_objects.ContainsKey(type.Name))
                     _objects.Add(type.Name, new TypeStats { Count = 0, TotalSize = 0 });
                 _objects[type.Name].Count++;
-                _objects[type.Name].TotalSize += (ulong)type.StaticSize;
+                _objects[type.Name].TotalSize += obj.Size;
                 _objects[type.Name].Name = type.Name;
                 _objects[type.Name].IsUp = false;
                 _objects[type.Name].IsDown = false;
                 _objects[type.Name].IsNew = false;
-                totalSize += (ulong)type.StaticSize;
+                totalSize += obj.Size;
 
                 ii++;
             }

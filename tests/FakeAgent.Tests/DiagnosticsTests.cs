@@ -53,8 +53,10 @@ public class DiagnosticsTests
     public void Heap_analyzer_counts_types_and_marks_grown_and_new_ones() => OnThreadThatStays(() =>
     {
         var kept = Enumerable.Range(0, 500).Select(_ => new HeapProbe()).ToList();
+        var array = new HeapProbe[10_000];
         HeapAnalyzer.AnalyzeCurrentProcessHeap();
         Assert.Equal("500", HeapAnalyzer.GetCount(typeof(HeapProbe).FullName!).Split('\t')[0]);
+        Assert.True(ulong.Parse(HeapAnalyzer.GetCount(typeof(HeapProbe[]).FullName!).Split('\t')[1]) >= 80_000);
         Assert.Single(HeapAnalyzer.GetCountStartWith(typeof(HeapProbe).FullName!, 500));
 
         kept.AddRange(Enumerable.Range(0, 100).Select(_ => new HeapProbe()));
@@ -64,6 +66,7 @@ public class DiagnosticsTests
         Assert.Contains(HeapAnalyzer.GetIsChengeCount(), s => s.StartsWith("600(^)"));
         Assert.Contains(HeapAnalyzer.GetIsNew(), s => s.EndsWith(typeof(NewHeapProbe).FullName!));
         GC.KeepAlive(kept);
+        GC.KeepAlive(array);
         GC.KeepAlive(fresh);
     });
 
