@@ -52,6 +52,10 @@ namespace FakeAgent.FAActorSystem.Actors
                     FileLogger?.WriteInfo("EventWatcherActor запущен.. ");
                     
                     break;
+                case Stopping:
+                case Restarting:
+                    _timer?.Dispose();
+                    break;
                 case NewAgentId msg: // обновить новый AgentId после создания нового агента
                     AgentId = msg.AgentId;
                     break;
@@ -108,8 +112,8 @@ namespace FakeAgent.FAActorSystem.Actors
                 Message = "Message!\" пользователем 'Petya' в "  + $"{DateTime.Now}",                  
                 HostName = string.IsNullOrEmpty(HostName) ? _fakeDataManager.HostName : HostName
             };
-            _context!.Send(_context.Self, eventMessage);
-            _timer!.Change(_random.NextInt64(MAX_INTERVAL), Timeout.Infinite);
+            _context!.System.Root.Send(_context.Self, eventMessage);
+            _timer!.Change(Random.Shared.NextInt64(MAX_INTERVAL), Timeout.Infinite);
         }
 
         public MessageHeader Headers
