@@ -261,7 +261,7 @@ namespace FakeAgent.FAActorSystem.Actors
                     {
                         AgentId = AgentId,
                         RequestId = Guid.NewGuid().ToString("D").ToUpper(),
-                        RequestAt = Timestamp.FromDateTime(default(DateTime).ToUniversalTime()),
+                        RequestAt = Timestamp.FromDateTime(DateTime.Now.ToUniversalTime()),
                         InstalledProductsCount = products.Items.Count(),
                         Difference = false,
                         Hash = DCTXCommon.GetHashCodeProducts32(products)
