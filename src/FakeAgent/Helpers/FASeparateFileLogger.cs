@@ -117,7 +117,7 @@ namespace FakeAgent.Helpers
                     string totalFileName = "";
                     var tempDir = "";
                     if (OperatingSystem.IsLinux())
-                        tempDir = Path.Combine(_tempLogLinuxPath);
+                        tempDir = Path.Combine(Path.Combine(_tempLogLinuxPath), _agentId);
                     else
                     {
                         tempDir = Path.Combine(_tempLogWinPath);
