@@ -97,11 +97,7 @@ namespace FakeAgent.FAActorSystem.Actors
                 }
                 catch (SocketException e)
                 {
-                    if (e.SocketErrorCode == SocketError.TimedOut)
-                    {
-                        _logger?.Error($"Команда перенастроиться на монитор {monitor} не будет выполнена, невозможно установить соединение \r\n{e.Message}");
-                    }
-
+                    _logger?.Error($"Команда перенастроиться на монитор {monitor} не будет выполнена, невозможно установить соединение \r\n{e.Message}");
                 }
                 catch (Exception e)
                 {
