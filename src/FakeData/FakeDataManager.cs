@@ -59,7 +59,7 @@ namespace FakeAgent.FakeData
 				fName = Path.Combine(_workDirectory, "Products.json");
 				_installedProducts = JsonSerializer.Deserialize<List<INSTALLED_PRODUCT>>(File.ReadAllText(fName)) ?? new();
 			}
-			catch (Exception) { }
+			catch (Exception ex) { _logger.Error($"Не удалось прочитать данные из {_workDirectory}: {ex.Message}"); }
 		}
 
 		#region Работа с данными по агентам
@@ -197,7 +197,7 @@ namespace FakeAgent.FakeData
 			{
 				if (_random.Next(101) < 2)
 				{
-                    var item = _installedProducts[i];
+                    var item = _installedProducts[i].Clone();
                     item.ObtainedAt = Timestamp.FromDateTime(DateTime.Now.ToUniversalTime());
 					switch (_random.Next(3))
 					{
