@@ -53,7 +53,7 @@ namespace FakeAgent.FAActorSystem.Actors
                     StringBuilder stringBuilder = new StringBuilder();
 
                     var hostNameSplit = _hostName.Split('.')[0];
-                    var hostNameDomen = _hostName.Substring(_hostName.IndexOf(".") + 1);
+                    var hostNameDomen = _hostName.Substring(hostNameSplit.Length);
 
                     if (string.IsNullOrEmpty(_fakeDataManager.HostIP))
                     {
@@ -66,7 +66,7 @@ namespace FakeAgent.FAActorSystem.Actors
                     {
                         
                         var id = Guid.NewGuid().ToString("D").ToUpper();
-                        var fakeHostaName = $"{hostNameSplit}_{i}.{hostNameDomen}";
+                        var fakeHostaName = $"{hostNameSplit}_{i}{hostNameDomen}";
                         stringBuilder.AppendLine($"{_fakeDataManager.HostIP}\t{fakeHostaName}");
 
                         var messageDispatcher =
