@@ -70,7 +70,7 @@ namespace FakeAgent.FAActorSystem.Actors
 
             var agentId = string.IsNullOrEmpty(AgentId) ? _fakeDataManager.AgentID.ToString() : AgentId;
             var hostName = string.IsNullOrEmpty(HostName) ? _fakeDataManager.HostName : HostName;
-            var monitorPID = _fakeDataManager.GetMonitorPid(AgentId);
+            var monitorPID = _fakeDataManager.GetMonitorPid(agentId);
 
             #region Отправляем в соответствии с типом
             switch (simple_task.Type)
@@ -97,9 +97,8 @@ namespace FakeAgent.FAActorSystem.Actors
                     FileLogger?.WriteInfo($"Запрошенная информация {simple_task.Type} отправлена {hostName} от агента {agentId} PID {monitorPID}");
                     break;
                 case SimpleTaskType.InstalledProducts:
-                    Task.Run(() =>
+                    context.ReenterAfter(Task.Delay(new Random().Next(1000, 20000)), () =>
                     {
-                        Task.Delay(new Random().Next(1000, 20000)).Wait();
                         INSTALLED_PRODUCTS products = _fakeDataManager.GetInstalledProducts(hostName, agentId);
                         if (application.Contains("console", StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -112,9 +111,8 @@ namespace FakeAgent.FAActorSystem.Actors
                     });
                     break;
                 case SimpleTaskType.InstalledProductDifference:
-                    Task.Run(() =>
+                    context.ReenterAfter(Task.Delay(new Random().Next(1000, 20000)), () =>
                     {
-                        Task.Delay(new Random().Next(1000, 20000)).Wait();
                         INSTALLED_PRODUCTS products = _fakeDataManager.GetInstalledProductsDifference(hostName, agentId);
                         products.Force = false;
                         context.Send(monitorPID, products);
