@@ -122,7 +122,7 @@ namespace FakeAgent.FAActorSystem.Actors
             sb.AppendLine($"PeakWorkingSet64:_______________{FormatBytes(_process.PeakWorkingSet64)}");
             sb.AppendLine($"VirtualMemorySize64:____________{FormatBytes(_process.VirtualMemorySize64)}");
             sb.AppendLine($"NonpagedSystemMemorySize64:_____{FormatBytes(_process.NonpagedSystemMemorySize64)}");
-            sb.AppendLine($"NonpagedSystemMemorySize64:_____{FormatBytes(_process.NonpagedSystemMemorySize64)}");
+            sb.AppendLine($"PagedSystemMemorySize64:________{FormatBytes(_process.PagedSystemMemorySize64)}");
             sb.AppendLine($"PagedMemorySize64:______________{FormatBytes(_process.PagedMemorySize64)}");
             sb.AppendLine($"Threads Count:__________________{_process.Threads.Count}");
             sb.AppendLine();
