@@ -139,7 +139,7 @@ namespace FakeAgent.FakeData
 				HostName = string.IsNullOrEmpty(hostname) ? Program.HostName : hostname
 			};
 
-			foreach (var item in _netSettings)
+			foreach (var item in _netSettings.Select(s => s.Clone()))
 			{
 				item.ObtainedAt = Timestamp.FromDateTime(DateTime.Now.ToUniversalTime());
 				result.Items.Add(item);
@@ -156,7 +156,7 @@ namespace FakeAgent.FakeData
 				HostName = string.IsNullOrEmpty(hostname) ? Program.HostName : hostname
 			};
 
-			foreach (var item in _videoSettings)
+			foreach (var item in _videoSettings.Select(s => s.Clone()))
 			{
 				item.ObtainedAt = Timestamp.FromDateTime(DateTime.Now.ToUniversalTime());
 				result.Items.Add(item);
@@ -175,7 +175,7 @@ namespace FakeAgent.FakeData
 
 			};
 
-			foreach (var item in _installedProducts)
+			foreach (var item in _installedProducts.Select(p => p.Clone()))
 			{
 				item.ObtainedAt = Timestamp.FromDateTime(DateTime.Now.ToUniversalTime());
 				result.Items.Add(item);
