@@ -49,9 +49,9 @@ namespace FakeAgent
             LogManager.Configuration = new XmlLoggingConfiguration(Path.Combine(workDirectory, configName));
             LoggerFactory = LogManager.LogFactory;
             Logger = LoggerFactory.GetCurrentClassLogger();
-            var acsemblyVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            var assemblyVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             Logger.Info("+-----------------------------------------------+");
-            Logger.Info("|{0,-10}Start FakeAgent {1,-20} |", "", $"({acsemblyVersion})");
+            Logger.Info("|{0,-10}Start FakeAgent {1,-20} |", "", $"({assemblyVersion})");
             Logger.Info("+-----------------------------------------------+");
             Logger.Info("Удаляем старые логи...");
             FASeparateFileLogger.Clear();

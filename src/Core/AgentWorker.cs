@@ -43,7 +43,7 @@ namespace FakeAgent.Core
             await agentsystem.Remote().StartAsync();
             _fakeDataManager.MonitorPID = AgentSettingsService.MonitorPID("$1/MonitorMessageDispatherM");
             EventSubscribe();
-            agentsystem.Root.Spawn(Props.FromProducer(at).WithSenderMiddleware(PropagateHeaders));
+            agentsystem.Root.Spawn(Props.FromProducer(CreateAgentSupervisor).WithSenderMiddleware(PropagateHeaders));
             if (Program.Monitoring)
                 agentsystem.Root.Spawn(Props.FromProducer(() => new MonitoringActor(_logFactory, new MonitoringParametrs())));
             await WaitForApplicationShutdown(stoppingToken);
@@ -124,7 +124,7 @@ namespace FakeAgent.Core
             await tcs.Task;
         }
 
-        private IActor at()
+        private IActor CreateAgentSupervisor()
         {
             return new AgentSupervisor(_logFactory, _fakeDataManager);
         }

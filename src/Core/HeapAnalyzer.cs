@@ -51,7 +51,7 @@ public class HeapAnalyzer
 
         using var runtime = target.ClrVersions[0].CreateRuntime();
         var heap = runtime.Heap;
-        uint ii = 0;
+        uint objectCount = 0;
         UInt64 totalSize = 0;
 
         _oldObjects.Clear();
@@ -62,8 +62,8 @@ public class HeapAnalyzer
         // Обойти все объекты в куче
         foreach (var obj in heap.EnumerateObjects())
         {
-            var size = (ulong)obj;
-            var type = heap.GetObjectType(size);
+            var address = (ulong)obj;
+            var type = heap.GetObjectType(address);
             if (type == null)
                 continue;
             if (!_objects.ContainsKey(type.Name))
@@ -76,7 +76,7 @@ public class HeapAnalyzer
             _objects[type.Name].IsNew = false;
             totalSize += obj.Size;
 
-            ii++;
+            objectCount++;
             _ = type.ComponentSize;
         }
         foreach (var obj in _objects.Values)
@@ -94,7 +94,7 @@ public class HeapAnalyzer
                 obj.IsNew = true;
             }
         }
-        Console.WriteLine($"All object: {ii}; totalSize: {totalSize}");
+        Console.WriteLine($"All object: {objectCount}; totalSize: {totalSize}");
     }
 
     public static void AnalyzeCurrentProcessHeapOnSegment()
@@ -110,7 +110,7 @@ public class HeapAnalyzer
 
         using var runtime = target.ClrVersions[0].CreateRuntime();
         var heap = runtime.Heap;
-        uint ii = 0;
+        uint objectCount = 0;
         UInt64 totalSize = 0;
 
         _oldObjects.Clear();
@@ -135,7 +135,7 @@ public class HeapAnalyzer
                 _objects[type.Name].IsNew = false;
                 totalSize += obj.Size;
 
-                ii++;
+                objectCount++;
             }
         }
 
@@ -154,7 +154,7 @@ public class HeapAnalyzer
                 obj.IsNew = true;
             }
         }
-        Console.WriteLine($"All object: {ii}; totalSize: {totalSize}");
+        Console.WriteLine($"All object: {objectCount}; totalSize: {totalSize}");
     }
 
 
@@ -193,7 +193,7 @@ public class HeapAnalyzer
         return rez;
 
     }
-    public static List<string> GetIsChengeCount()
+    public static List<string> GetIsChangeCount()
     {
         List<string> rez = new();
         foreach (var obj in _objects)

@@ -23,7 +23,7 @@ namespace FakeAgent.FakeData
 		private List<NET_SETTINGS> _netSettings = new();
 		private List<VIDEO_SETTINGS> _videoSettings = new();
 		private List<INSTALLED_PRODUCT> _installedProducts = new();
-		private ConcurrentDictionary<string, PID> _actors = new();
+		private ConcurrentDictionary<string, PID> _monitorPids = new();
 		private Random _random = new();
 		private ulong _messageId = 0;
 
@@ -70,7 +70,7 @@ namespace FakeAgent.FakeData
 		/// <returns></returns>
 		public PID? GetMonitorPid(string agentId)
 		{
-			if (_actors.TryGetValue(agentId, out PID? pid) && pid != null)
+			if (_monitorPids.TryGetValue(agentId, out PID? pid) && pid != null)
 				return pid;
 			else
 				return MonitorPID;
@@ -84,7 +84,7 @@ namespace FakeAgent.FakeData
 		public bool UpdatePid(PID pid)
 		{
 			KeyValuePair<string, PID> kvp = default;
-			foreach(var kv in _actors)
+			foreach(var kv in _monitorPids)
             {
 				if(kv.Value.Id == pid.Id)
                 {
@@ -97,7 +97,7 @@ namespace FakeAgent.FakeData
 			if (kvp.Value.Equals(pid))
 				return true;
 
-			return _actors.TryUpdate(kvp.Key, pid, kvp.Value);
+			return _monitorPids.TryUpdate(kvp.Key, pid, kvp.Value);
 		}
 
 		/// <summary>
@@ -108,7 +108,7 @@ namespace FakeAgent.FakeData
 		/// <param name="pid">Идон сервера мониторинга</param>
 		public void SetMonitorPid(string agentId, PID pid)
 		{
-            _actors.TryAdd(agentId, pid);
+            _monitorPids.TryAdd(agentId, pid);
 		}
 
 		/// <summary>
@@ -118,7 +118,7 @@ namespace FakeAgent.FakeData
 		/// <param name="agentId"></param>
 		public void RemoveMonitorPid(string agentId)
         {
-            _actors.TryRemove(agentId, out var pid);
+            _monitorPids.TryRemove(agentId, out var pid);
         }
 		#endregion
 
@@ -222,7 +222,7 @@ namespace FakeAgent.FakeData
 		#endregion
 
 		private const int ERROR_CHANCE = 10;
-		private const int WARNING_SCHANCE = 10;
+		private const int WARNING_CHANCE = 10;
 
 		public CommandResult FakeCommand(string descr = "Ненастоящий процесс установки...", bool isRandom = false)
 		{
@@ -238,9 +238,9 @@ namespace FakeAgent.FakeData
 					throw new Exception($"Ненастоящая ошибка при выполнении команды, эмулирует ошибку при выполнении команды. Шанс ошибки {ERROR_CHANCE}%");
 				}
 				chance -= ERROR_CHANCE;
-				if(chance < WARNING_SCHANCE)
+				if(chance < WARNING_CHANCE)
                 {
-					throw new Ascon.CSC.DCTX.Executers.WarningException($"Ненастоящее предупреждение при выполнении команды, эмулирует завершение выполнения команды с предупреждением. Шанс предупреждения {WARNING_SCHANCE}%");
+					throw new Ascon.CSC.DCTX.Executers.WarningException($"Ненастоящее предупреждение при выполнении команды, эмулирует завершение выполнения команды с предупреждением. Шанс предупреждения {WARNING_CHANCE}%");
 				}
 			}
 

@@ -269,9 +269,9 @@ namespace FakeAgent.Helpers
                 strIndx = Regex.Match(file.Name, @"(?<=\.)\d+(?=\.)", RegexOptions.IgnoreCase).Value;
             if (!int.TryParse(strIndx, out indx))
                 indx = fileList.Count - 1;
-            var _fileName = $"{fileNameSource}{(indx < 0 ? "" : $".{(indx += 1):D2}")}.log";
-            _fileName = Path.Combine(_logFile.DirectoryName, _fileName);
-            File.Copy(_logFile.FullName, _fileName, true);
+            var archiveFileName = $"{fileNameSource}{(indx < 0 ? "" : $".{(indx += 1):D2}")}.log";
+            archiveFileName = Path.Combine(_logFile.DirectoryName, archiveFileName);
+            File.Copy(_logFile.FullName, archiveFileName, true);
             _fullFileName = Path.Combine(_logFile.DirectoryName, $"{_fileNameSource}_{DateTime.Now.ToString(_dateFormatShort).Replace('.', '-')}.log");
             _logFile = new FileInfo(_fullFileName);
             _logFile.Create().Close();

@@ -63,7 +63,7 @@ public class DiagnosticsTests
         var fresh = new NewHeapProbe();
         HeapAnalyzer.AnalyzeCurrentProcessHeap();
         Assert.Contains(HeapAnalyzer.GetIsUp(), s => s.StartsWith("600\t") && s.EndsWith(typeof(HeapProbe).FullName!));
-        Assert.Contains(HeapAnalyzer.GetIsChengeCount(), s => s.StartsWith("600(^)"));
+        Assert.Contains(HeapAnalyzer.GetIsChangeCount(), s => s.StartsWith("600(^)"));
         Assert.Contains(HeapAnalyzer.GetIsNew(), s => s.EndsWith(typeof(NewHeapProbe).FullName!));
         GC.KeepAlive(kept);
         GC.KeepAlive(array);

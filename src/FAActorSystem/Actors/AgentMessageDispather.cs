@@ -31,7 +31,7 @@ public class AgentMessageDispather : IActor
 
     public ILogger? Logger { get; set; }
 
-    public ShortInfoWrapper ShotInfo { get; private set; } = new ShortInfoWrapper();
+    public ShortInfoWrapper ShortInfo { get; private set; } = new ShortInfoWrapper();
 
     private IFakeDataManager _fakeDataManager;
     private PID _simpleTaskActor;
@@ -75,7 +75,7 @@ public class AgentMessageDispather : IActor
                     Logger?.LogInfo((string)"Старт AgentMessageDispather, Тестовый агент запущен!");
                     FileLogger?.WriteInfo("Старт AgentMessageDispather, Тестовый агент запущен!");
 
-                    _scheduler = context.Spawn(Props.FromProducer(() => new AgentSchedulerRegister(_logFactory, _fakeDataManager, ShotInfo)
+                    _scheduler = context.Spawn(Props.FromProducer(() => new AgentSchedulerRegister(_logFactory, _fakeDataManager, ShortInfo)
                     {
                         AgentId = AgentId,
                         HostName = HostName,
@@ -89,7 +89,7 @@ public class AgentMessageDispather : IActor
                         Logger = Logger,
                         FileLogger = FileLogger
                     }).WithSenderMiddleware(SenderMiddleware));
-                    _taskActor = context.Spawn(Props.FromProducer(() => new TaskActor(_logFactory, _fakeDataManager, ShotInfo)
+                    _taskActor = context.Spawn(Props.FromProducer(() => new TaskActor(_logFactory, _fakeDataManager, ShortInfo)
                     {
                         SimpleTaskActor = _simpleTaskActor,
                         AgentShedulerPID = _scheduler,

@@ -18,7 +18,7 @@ public class RegisterSignal
     public HostState State;
     public Action CallBack;
     public PID Sender { get; set; }
-    public SenderEnum SengerE { get; set; }
+    public SenderEnum SenderType { get; set; }
     public string StateChangeReason = "ILive";
     public string HostName = string.Empty;
     public string AgentId = string.Empty;
@@ -39,17 +39,17 @@ public class AgentSchedulerRegister : IActor
 
     public ILogger? Logger { get; set; }
     private bool _onStartup = true;
-    private ShortInfoWrapper _shotInfo;
+    private ShortInfoWrapper _shortInfo;
     private IFakeDataManager _fakeDataManager;    
 
-    public AgentSchedulerRegister(LogFactory logFactory, IFakeDataManager fakeDataManager, ShortInfoWrapper shotInfo)
+    public AgentSchedulerRegister(LogFactory logFactory, IFakeDataManager fakeDataManager, ShortInfoWrapper shortInfo)
     {
         _logFactory = logFactory;
         _logger = logFactory?.GetCurrentClassLogger();
         _fakeDataManager = fakeDataManager;
         AgentId = _fakeDataManager.AgentID;
         HostName = _fakeDataManager.HostName;
-        _shotInfo = shotInfo;
+        _shortInfo = shortInfo;
     }
     public Task ReceiveAsync(IContext context)
     {
@@ -61,7 +61,7 @@ public class AgentSchedulerRegister : IActor
                     var rng = new Random();
                     _token = scheduler.SendRepeatedly(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(rng.Next(420, 600)), context.Self, new RegisterSignal()
                     {
-                        SengerE = SenderEnum.Scheduler
+                        SenderType = SenderEnum.Scheduler
                     });
                 }
                 break;
@@ -81,7 +81,7 @@ public class AgentSchedulerRegister : IActor
                     _logger?.Info($"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
                     Logger?.LogInfo((string)$"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
                     FileLogger?.WriteInfo($"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
-                    if (rs.SengerE == SenderEnum.Monitor)
+                    if (rs.SenderType == SenderEnum.Monitor)
                         context.Send(_fakeDataManager.MonitorPID, reg);
                     else
                         context.Send(_fakeDataManager.GetMonitorPid(AgentId), reg);
@@ -107,7 +107,7 @@ public class AgentSchedulerRegister : IActor
             StateChangeReason = StateChangeReason,
             OnStarup = _onStartup,
             Fake = true,
-            ShortInfo = _shotInfo.GetShortInfo()
+            ShortInfo = _shortInfo.GetShortInfo()
         };
         return result;
     }

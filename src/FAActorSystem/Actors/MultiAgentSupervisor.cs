@@ -53,7 +53,7 @@ namespace FakeAgent.FAActorSystem.Actors
                     StringBuilder stringBuilder = new StringBuilder();
 
                     var hostNameSplit = _hostName.Split('.')[0];
-                    var hostNameDomen = _hostName.Substring(hostNameSplit.Length);
+                    var hostNameDomain = _hostName.Substring(hostNameSplit.Length);
 
                     if (string.IsNullOrEmpty(_fakeDataManager.HostIP))
                     {
@@ -66,18 +66,18 @@ namespace FakeAgent.FAActorSystem.Actors
                     {
                         
                         var id = Guid.NewGuid().ToString("D").ToUpper();
-                        var fakeHostaName = $"{hostNameSplit}_{i}{hostNameDomen}";
-                        stringBuilder.AppendLine($"{_fakeDataManager.HostIP}\t{fakeHostaName}");
+                        var fakeHostName = $"{hostNameSplit}_{i}{hostNameDomain}";
+                        stringBuilder.AppendLine($"{_fakeDataManager.HostIP}\t{fakeHostName}");
 
                         var messageDispatcher =
                             context.Spawn(
                                 Props.FromProducer(() => new AgentMessageDispather(_logFactory, _fakeDataManager, _usePersonalLog, id) { AgentId = id, 
-                                                                                                HostName = fakeHostaName , 
+                                                                                                HostName = fakeHostName , 
                                                                                                 FileLogger = FASeparateFileLogger.CreateFileLogger("FALog",id)})
                                     .WithChildSupervisorStrategy(new OneForOneStrategy(Core.AgentSupervisorStrategy.Decide, 0, TimeSpan.FromSeconds(3))
                                 )); 
                         context.Watch(messageDispatcher);                        
-                        _fakeAgents.Add(fakeHostaName, messageDispatcher);                        
+                        _fakeAgents.Add(fakeHostName, messageDispatcher);                        
                         _fakeAgentCount++;
                     }
                     Logger?.LogWarning($"\t =!= Запущено {_fakeAgentCount} фейковых агентов! =!=");

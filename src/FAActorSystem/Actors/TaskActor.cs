@@ -25,7 +25,7 @@ namespace FakeAgent.FAActorSystem.Actors
         private NLog.Logger _logger = null;
         private NLog.LogFactory _logFactory = null;
         private IFakeDataManager _fakeDataManager = null;
-        private ShortInfoWrapper _shotInfo;
+        private ShortInfoWrapper _shortInfo;
         public Microsoft.Extensions.Logging.ILogger Logger { get; set; }
 
         public FASeparateFileLogger FileLogger { get; set; }
@@ -34,14 +34,14 @@ namespace FakeAgent.FAActorSystem.Actors
 
         public string HostName { get; set; } = string.Empty;
 
-        public TaskActor(NLog.LogFactory logFactory, IFakeDataManager fakeDataManager, ShortInfoWrapper shotInfo)
+        public TaskActor(NLog.LogFactory logFactory, IFakeDataManager fakeDataManager, ShortInfoWrapper shortInfo)
         {
             _fakeDataManager = fakeDataManager;
             _logFactory = logFactory;
             _logger = _logFactory?.GetLogger("TaskActor");
             AgentId = _fakeDataManager.AgentID;
             HostName = _fakeDataManager.HostName;
-            _shotInfo = shotInfo;
+            _shortInfo = shortInfo;
         }
         public Task ReceiveAsync(IContext context)
         {
@@ -72,9 +72,9 @@ namespace FakeAgent.FAActorSystem.Actors
                         MessageHeader headers = context.Headers;
                         var rdata = new MessageEnvelope(responce.Clone(), context.Self, headers);
                         context.Send(_fakeDataManager.GetMonitorPid(AgentId), rdata);
-                        _shotInfo.SetPropertyByName(nameof(LastTaskInfo.LastState), (int)responce.State);
-                        _shotInfo.SetPropertyByName(nameof(LastTaskInfo.LastTaskId), responce.TaskId);
-                        _shotInfo.SetPropertyByName(nameof(LastTaskInfo.IsBusy), true);
+                        _shortInfo.SetPropertyByName(nameof(LastTaskInfo.LastState), (int)responce.State);
+                        _shortInfo.SetPropertyByName(nameof(LastTaskInfo.LastTaskId), responce.TaskId);
+                        _shortInfo.SetPropertyByName(nameof(LastTaskInfo.IsBusy), true);
                         _ = DateTime.Now;
 
                         switch (task.Type)
@@ -102,7 +102,7 @@ namespace FakeAgent.FAActorSystem.Actors
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется команда установки пакета.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется команда установки пакета.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда установки пакета.");
-                                Eexecute(ref responce, "Ненастоящий процесс установки...", true);
+                                Execute(ref responce, "Ненастоящий процесс установки...", true);
                                 ProductsRequest(context, responce);
                                 break;
                             case CommandType.RemovePackage:
@@ -110,7 +110,7 @@ namespace FakeAgent.FAActorSystem.Actors
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется команда удаления пакета.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется команда удаления пакета.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда удаления пакета.");
-                                Eexecute(ref responce, "Ненастоящий процесс удаления...", true);
+                                Execute(ref responce, "Ненастоящий процесс удаления...", true);
                                 ProductsRequest(context, responce);
                                 break;
                             case CommandType.FixPackage:
@@ -118,7 +118,7 @@ namespace FakeAgent.FAActorSystem.Actors
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется команда удаления пакета.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется команда удаления пакета.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда удаления пакета.");
-                                Eexecute(ref responce, "Ненастоящий процесс переустановки...", true);
+                                Execute(ref responce, "Ненастоящий процесс переустановки...", true);
                                 ProductsRequest(context, responce);
                                 break;
                             case CommandType.ReconfigurePackage:
@@ -128,7 +128,7 @@ namespace FakeAgent.FAActorSystem.Actors
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда реконфигурации пакета.");
                                 if (_fakeDataManager.OSEmulation == PlatformID.Win32NT)
                                 {
-                                    Eexecute(ref responce, "Ненастоящий процесс реконфигурации...", true);
+                                    Execute(ref responce, "Ненастоящий процесс реконфигурации...", true);
                                     ProductsRequest(context, responce);
                                 }
                                 else
@@ -147,7 +147,7 @@ namespace FakeAgent.FAActorSystem.Actors
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда установки обновления.");
                                 if (_fakeDataManager.OSEmulation == PlatformID.Win32NT)
                                 {
-                                    Eexecute(ref responce, "Ненастоящий процесс установки обновления...", true);
+                                    Execute(ref responce, "Ненастоящий процесс установки обновления...", true);
                                     ProductsRequest(context, responce);
                                 }
                                 else
@@ -164,21 +164,21 @@ namespace FakeAgent.FAActorSystem.Actors
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется скрипт.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется скрипт.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется скрипт.");
-                                Eexecute(ref responce, "Ненастоящий процесс выполнения скрипта...", true);
+                                Execute(ref responce, "Ненастоящий процесс выполнения скрипта...", true);
                                 break;
                             case CommandType.RunFile:
                             case CommandType.RunFileElevate:
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется запуск файла.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется запуск файла.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется запуск файла.");
-                                Eexecute(ref responce, "Ненастоящий процесс запуска файла...", true);
+                                Execute(ref responce, "Ненастоящий процесс запуска файла...", true);
                                 break;
                             case CommandType.CopyFile:
                             case CommandType.CopyFilePrivate:
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется копирование файла.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется копирование файла.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется копирование файла.");
-                                Eexecute(ref responce, "Ненастоящий процесс копирования файла...", true);
+                                Execute(ref responce, "Ненастоящий процесс копирования файла...", true);
                                 break;
                             case CommandType.ResetMonitor:
                                 _logger?.Info("-ТИПО- " + HostName + " Смена монитора.");
@@ -189,13 +189,13 @@ namespace FakeAgent.FAActorSystem.Actors
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется команда установки конфигурационого файла.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется команда установки конфигурационого файла.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда установки конфигурационого файла.");
-                                Eexecute(ref responce, "Ненастоящий процесс установки конфигурационого файла...", true);
+                                Execute(ref responce, "Ненастоящий процесс установки конфигурационого файла...", true);
                                 break;
                             case CommandType.RemoveConfigFile:
                                 _logger?.Info("-ТИПО- " + HostName + " Выполняется команда удаления конфигурационого файла.");
                                 Logger?.LogInfo("-ТИПО- " + HostName + " Выполняется команда удаления конфигурационого файла.");
                                 FileLogger?.WriteInfo("-ТИПО- " + HostName + " Выполняется команда удаления конфигурационого файла.");
-                                Eexecute(ref responce, "Ненастоящий процесс удаления конфигурационого файла...", true);
+                                Execute(ref responce, "Ненастоящий процесс удаления конфигурационого файла...", true);
                                 break;
                             default:
                                 break;
@@ -206,9 +206,9 @@ namespace FakeAgent.FAActorSystem.Actors
                         responce.ResponseAt = Timestamp.FromDateTime(DateTime.Now.ToUniversalTime());
                         rdata = new MessageEnvelope(responce, context.Self, headers);
                         context.Spawn(Props.FromProducer(() => new ResponseActor(_fakeDataManager.GetMonitorPid(AgentId), rdata, 10, 20, AgentId, _logger) { FileLogger = FileLogger}));
-                        _shotInfo.SetPropertyByName(nameof(LastTaskInfo.LastState), (int)responce.State);
-                        _shotInfo.SetPropertyByName(nameof(LastTaskInfo.LastTaskId), responce.TaskId);
-                        _shotInfo.SetPropertyByName(nameof(LastTaskInfo.IsBusy), false);
+                        _shortInfo.SetPropertyByName(nameof(LastTaskInfo.LastState), (int)responce.State);
+                        _shortInfo.SetPropertyByName(nameof(LastTaskInfo.LastTaskId), responce.TaskId);
+                        _shortInfo.SetPropertyByName(nameof(LastTaskInfo.IsBusy), false);
                         break;
                     }
             }
@@ -217,7 +217,7 @@ namespace FakeAgent.FAActorSystem.Actors
         }
 
 
-        private void Eexecute(ref COMMANDRESPONSE response, string mess, bool isRandom = false)
+        private void Execute(ref COMMANDRESPONSE response, string mess, bool isRandom = false)
         {
             try
             {
