@@ -62,8 +62,7 @@ public class HeapAnalyzer
         // Обойти все объекты в куче
         foreach (var obj in heap.EnumerateObjects())
         {
-            var address = (ulong)obj;
-            var type = heap.GetObjectType(address);
+            var type = heap.GetObjectType(obj);
             if (type == null)
                 continue;
             if (!_objects.ContainsKey(type.Name))
@@ -77,7 +76,6 @@ public class HeapAnalyzer
             totalSize += obj.Size;
 
             objectCount++;
-            _ = type.ComponentSize;
         }
         foreach (var obj in _objects.Values)
         {

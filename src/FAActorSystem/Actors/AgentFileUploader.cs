@@ -64,7 +64,7 @@ namespace FakeAgent.FAActorSystem.Actors
 										}
 										if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
 										{
-											logger.Warn($"Инициируем лог отправляемый в ответку. Target: '{recipient as object}'");
+											logger.Warn($"Инициируем лог отправляемый в ответку. Target: '{recipient}'");
 											_fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 											logger.Warn($"File size: {_fileStream.Length}");
 											_bytesread = _fileStream.Read(buffer, 0, _bufferlenght);

@@ -72,7 +72,7 @@ public class AgentMessageDispather : IActor
             {
                 case Started _:
                     _logger?.Info("Старт AgentMessageDispather, Тестовый агент запущен!");
-                    Logger?.LogInfo((string)"Старт AgentMessageDispather, Тестовый агент запущен!");
+                    Logger?.LogInfo("Старт AgentMessageDispather, Тестовый агент запущен!");
                     FileLogger?.WriteInfo("Старт AgentMessageDispather, Тестовый агент запущен!");
 
                     _scheduler = context.Spawn(Props.FromProducer(() => new AgentSchedulerRegister(_logFactory, _fakeDataManager, ShortInfo)
@@ -113,21 +113,21 @@ public class AgentMessageDispather : IActor
                     break;
                 case TASK tsk:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     var task = context.System.Root.WithSenderMiddleware(SenderMiddleware);
                     task.Send(_taskActor, tsk);
                     break;
                 case COMMANDRESPONSE commresp:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     break;
                 case MONITOR_PONG mon:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     break;
                 case HELLO hlo:
-                    _logger?.Info((string)$"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     
                     var helloActorPid = context.Spawn(Props.FromProducer(() =>
                         new HelloActor(_logFactory, _fakeDataManager)
@@ -138,13 +138,13 @@ public class AgentMessageDispather : IActor
                     context.Send(helloActorPid, new StopCommand());
                     break;
                 case SIMPLE_TASK tsk:
-                    _logger?.Info((string)$"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     context.Forward(_simpleTaskActor);
                     break;
                 case AGENT_PARAM param:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     var agentParamActorPid = context.Spawn(Props.FromProducer(() =>
                     new AgentParamActor(_logFactory, _fakeDataManager, _scheduler)
                     {
@@ -160,7 +160,7 @@ public class AgentMessageDispather : IActor
                 case AGENT_COMMAND:
                 case AGENT_MESSAGE am:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     var agentMessageActorPid = context.Spawn(Props.FromProducer(() =>
                     new AgentMessageActor(_logFactory, _fakeDataManager, AgentId, HostName)
                     {
@@ -171,7 +171,7 @@ public class AgentMessageDispather : IActor
                     break;
                 case COMMAND_SET_NEW_AGENTID arc:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     
                     var newIdActorPid = context.Spawn(Props.FromProducer(() =>
                         new NewIdActor(_logFactory, _fakeDataManager, _scheduler)
@@ -185,16 +185,16 @@ public class AgentMessageDispather : IActor
                     break;
                 case COMMAND_SET_MONITOR arc:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     var sh = context.System.Root.WithSenderMiddleware(SenderMiddleware);
                     sh.Send(_scheduler, new RegisterSignal());
                     break;
                 case REQUESTAGENT_READYFORUPDATE arc:
                     _logger?.Info($"Получено сообщение: {context.Message.GetType()}");
-                    Logger?.LogInfo((string)$"Получено сообщение: {context.Message.GetType()}");
+                    Logger?.LogInfo($"Получено сообщение: {context.Message.GetType()}");
                     break;
                 case StopCommand stp:
-                    Logger?.LogInfo((string)$"\tКоманда на остановку {HostName}, отправляем регистр Gray.");
+                    Logger?.LogInfo($"\tКоманда на остановку {HostName}, отправляем регистр Gray.");
                     FileLogger?.WriteInfo($"\tКоманда на остановку {HostName}, отправляем регистр Gray.");
 
                     if (stp.IsPreStop)
@@ -219,7 +219,7 @@ public class AgentMessageDispather : IActor
                     break;
                 case Stopping _:
                     _logger?.Info($"\tОстанавливаем фейковый {HostName}");
-                    Logger?.LogInfo((string)$"\tОстанавливаем фейковый {HostName}");
+                    Logger?.LogInfo($"\tОстанавливаем фейковый {HostName}");
                     FileLogger?.WriteInfo($"\tОстанавливаем фейковый {HostName}");
 
                     _fakeDataManager.RemoveMonitorPid(AgentId);
@@ -234,7 +234,7 @@ public class AgentMessageDispather : IActor
                     break;
                 default:
                     _logger?.Info(HostName + " -> Неизвестный тип сообщения " + (context.Message?.GetType().ToString() ?? "EMPTY"));
-                    Logger?.LogInfo((string)(HostName + " -> Неизвестный тип сообщения " + (context.Message?.GetType().ToString() ?? "EMPTY")));
+                    Logger?.LogInfo(HostName + " -> Неизвестный тип сообщения " + (context.Message?.GetType().ToString() ?? "EMPTY"));
                     FileLogger?.WriteInfo(HostName + " -> Неизвестный тип сообщения " + (context.Message?.GetType().ToString() ?? "EMPTY"));
                     break;
             }
@@ -242,7 +242,7 @@ public class AgentMessageDispather : IActor
         catch (Exception ex)
         {
             _logger?.Error($"AgentMessageDispather.ReceiveAsync.error(context.Message {context.Message}): {ex.Message} \n{ex.StackTrace}");
-            Logger?.LogError((string)$"AgentMessageDispather.ReceiveAsync.error(context.Message {context.Message}): {ex.Message} \n{ex.StackTrace}");
+            Logger?.LogError($"AgentMessageDispather.ReceiveAsync.error(context.Message {context.Message}): {ex.Message} \n{ex.StackTrace}");
             FileLogger?.WriteInfo($"AgentMessageDispather.ReceiveAsync.error(context.Message {context.Message}): {ex.Message} \n{ex.StackTrace}");
         }
         return Task.CompletedTask;

@@ -90,7 +90,7 @@ namespace FakeAgent.FAActorSystem.Actors
                     {
                         monitor += "." + domain;
                     }
-                    sock.Connect(monitor, 7180);
+                    sock.Connect(monitor, AgentSettingsService.MonitorPort);
                     sock.Disconnect(false);
                     result = monitor;
                     _logger?.Info($"Соединение с монитором {monitor} установлено!");

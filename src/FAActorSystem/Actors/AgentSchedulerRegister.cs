@@ -79,13 +79,13 @@ public class AgentSchedulerRegister : IActor
 
                     var reg = GetRegisterInfo(rs.State, rs.StateChangeReason);
                     _logger?.Info($"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
-                    Logger?.LogInfo((string)$"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
+                    Logger?.LogInfo($"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
                     FileLogger?.WriteInfo($"Send registr: {reg.HostName}; {reg.AgentId}; {reg.VersionCurrent}; {reg.PlatformID}; {reg.State}");
                     if (rs.SenderType == SenderEnum.Monitor)
                         context.Send(_fakeDataManager.MonitorPID, reg);
                     else
                         context.Send(_fakeDataManager.GetMonitorPid(AgentId), reg);
-                    if ((int)reg.State == -1 && rs.Sender != null)
+                    if (reg.State == HostState.IGray && rs.Sender != null)
                         context.Send(rs.Sender, new StopCommand() {IsPreStop = false });
                     _onStartup = false;
                 }

@@ -148,7 +148,7 @@ namespace FakeAgent.FAActorSystem.Actors
             string[] Suffix = { "B", "KB", "MB", "GB", "TB" };
 
             int i = 0;
-            decimal dValue = (decimal)bytes;
+            decimal dValue = bytes;
 
             while (Math.Round(dValue / 1024) >= 1 && i < Suffix.Length - 1)
             {

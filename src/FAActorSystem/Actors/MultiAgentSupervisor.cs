@@ -100,7 +100,7 @@ namespace FakeAgent.FAActorSystem.Actors
                         context.Unwatch(td.Who);
                         Logger?.LogWarning($"\t Удален фейковый актор: {td.Who}");
 
-                        var pair = _fakeAgents.FirstOrDefault(pair => (object)pair.Value == (object)td.Who);
+                        var pair = _fakeAgents.FirstOrDefault(pair => pair.Value == td.Who);
                         _fakeAgents.Remove(pair.Key);
                         _fakeAgentCount--;
                         

@@ -62,7 +62,6 @@ namespace FakeAgent.FAActorSystem.Actors
                     {
                         _tryCount++;
                         FileLogger?.WriteInfo($"Отправка в монитор... {_tryCount}");
-                        MessageEnvelope envelSend = new MessageEnvelope(_response.Clone(), context.Self, _messageEnvelope.Header);
                         var monitorResponse = await context.RequestAsync<COMMANDRESPONSE>(_sender, _response.Clone());
                         FileLogger?.WriteInfo($"Ответ: {monitorResponse.GetType().Name}");
                         if (monitorResponse != null)

@@ -75,7 +75,6 @@ namespace FakeAgent.FAActorSystem.Actors
                         _shortInfo.SetPropertyByName(nameof(LastTaskInfo.LastState), (int)responce.State);
                         _shortInfo.SetPropertyByName(nameof(LastTaskInfo.LastTaskId), responce.TaskId);
                         _shortInfo.SetPropertyByName(nameof(LastTaskInfo.IsBusy), true);
-                        _ = DateTime.Now;
 
                         switch (task.Type)
                         {
